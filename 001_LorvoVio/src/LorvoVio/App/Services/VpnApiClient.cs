@@ -3,6 +3,29 @@ using System.Net.Http.Json;
 
 namespace LorvoVio.App.Services;
 
+public sealed class ServerInfo
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string City { get; set; } = "";
+    public string Country { get; set; } = "";
+    /// <summary>"host:port" of the server's WireGuard endpoint.</summary>
+    public string ServerEndpoint { get; set; } = "";
+}
+
+public sealed class LoginResponse
+{
+    public string? Token { get; set; }
+}
+
+public sealed class ConnectResponse
+{
+    public string ServerEndpoint { get; set; } = "";
+    public string ServerPublicKey { get; set; } = "";
+    public string AssignedIp { get; set; } = "";
+    public string Dns { get; set; } = "";
+}
+
 /// <summary>Klient REST backendu (login, servery, connect...).</summary>
 public sealed class VpnApiClient : IDisposable
 {
