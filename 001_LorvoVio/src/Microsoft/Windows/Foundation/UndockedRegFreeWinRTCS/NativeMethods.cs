@@ -1,6 +1,6 @@
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System.Runtime.InteropServices;
+    using global::System.Runtime.InteropServices;
 
     /// <summary>
     /// The entry point returns an HRESULT-style int; a missing DLL surfaces as DllNotFoundException
