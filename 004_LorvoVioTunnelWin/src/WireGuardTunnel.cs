@@ -233,7 +233,7 @@ public sealed class WireGuardTunnel
         {
             if (now - Interlocked.Read(ref _lastInitiationTicks) >= RekeyTimeout.Ticks) SendInitiation();
         }
-        else if (now - Interlocked.Read(ref _lastSendTicks) >= KeepaliveTimeout.Ticks)
+        else if (now - Interlocked.Read(ref _lastSendTicks) >= KeepaliveTimeout.Ticks && _engine!.IsEstablished)
             Send(_engine!.BuildKeepAlive());
     }
 
