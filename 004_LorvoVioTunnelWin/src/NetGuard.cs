@@ -244,7 +244,7 @@ internal static class NetGuard
         return result;
     }
 
-    private static bool Run(string exe, string args)
+    internal static bool Run(string exe, string args)
     {
         try
         {

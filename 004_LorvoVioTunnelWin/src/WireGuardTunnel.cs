@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -41,7 +40,7 @@ public sealed class WireGuardTunnel
     private ManagedTunnelEngine? _engine;
     private List<string>? _kicked;
     private readonly List<string> _routes = new();
-    private bool _dnsApplied, _ipv6Disabled, _killSwitchApplied;
+    private bool _netGuardApplied, _killSwitchApplied;
     private Thread? _outbound, _inbound;
     private volatile bool _running;
     private long _lastHandshakeTicks, _lastInitiationTicks, _lastSendTicks;
@@ -93,9 +92,8 @@ public sealed class WireGuardTunnel
                 AddRoute($"prefix=0.0.0.0/1 interface=\"{AdapterName}\"", required: true);
                 AddRoute($"prefix=128.0.0.0/1 interface=\"{AdapterName}\"", required: true);
 
-                _dnsApplied = true;
+                _netGuardApplied = true;
                 NetGuard.ApplyDns(_dns);
-                _ipv6Disabled = true;
                 NetGuard.DisableIpv6();
                 Say("DNS " + _dns + " applied, IPv6 disabled");
                 if (_killSwitch)
@@ -144,8 +142,7 @@ public sealed class WireGuardTunnel
             if (_session != IntPtr.Zero) { WinTun.WintunEndSession(_session); _session = IntPtr.Zero; }
             if (_adapter != IntPtr.Zero) { WinTun.WintunCloseAdapter(_adapter); _adapter = IntPtr.Zero; Say("adapter closed"); }
             if (_killSwitchApplied) { KillSwitch.Remove(); _killSwitchApplied = false; Say("kill switch off"); }
-            if (_dnsApplied) { NetGuard.RemoveDns(); _dnsApplied = false; }
-            if (_ipv6Disabled) { NetGuard.RestoreIpv6(); _ipv6Disabled = false; }
+            if (_netGuardApplied) { NetGuard.RemoveDns(); NetGuard.RestoreIpv6(); _netGuardApplied = false; }
             if (_kicked != null) { NetGuard.RestoreOtherVpns(_kicked); _kicked = null; }
             Say("stopped");
         }
@@ -174,19 +171,28 @@ public sealed class WireGuardTunnel
             var resend = DateTime.UtcNow + RekeyTimeout;
             while (DateTime.UtcNow < resend && DateTime.UtcNow < deadline)
             {
-                int n;
-                try { n = _udp!.Receive(buffer); }
-                catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut) { continue; }
-                catch (SocketException e) { Say("handshake: " + e.SocketErrorCode); Thread.Sleep(PollMs); continue; }
-                if (_engine!.ConsumeHandshakeResponse(buffer.AsSpan(0, n)))
-                {
-                    Interlocked.Exchange(ref _lastHandshakeTicks, DateTime.UtcNow.Ticks);
-                    Say("handshake complete");
+                var n = Receive(buffer);
+                if (n >= 0 && AcceptResponse(buffer.AsSpan(0, n), "handshake complete"))
                     return;
-                }
             }
         }
         throw new TimeoutException($"no handshake response from {_host}:{_port}");
+    }
+
+    /// <summary>The next datagram's length, or -1 when none came within the poll interval or the socket reported an error.</summary>
+    private int Receive(byte[] buffer)
+    {
+        try { return _udp!.Receive(buffer); }
+        catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut) { return -1; }
+        catch (SocketException e) { Say("receive failed: " + e.SocketErrorCode); Thread.Sleep(PollMs); return -1; }
+    }
+
+    private bool AcceptResponse(ReadOnlySpan<byte> datagram, string message)
+    {
+        if (!_engine!.ConsumeHandshakeResponse(datagram)) return false;
+        Interlocked.Exchange(ref _lastHandshakeTicks, DateTime.UtcNow.Ticks);
+        Say(message);
+        return true;
     }
 
     private void SendInitiation()
@@ -243,18 +249,12 @@ public sealed class WireGuardTunnel
         var buffer = new byte[65536];
         while (_running)
         {
-            int n;
-            try { n = _udp!.Receive(buffer); }
-            catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut) { continue; }
-            catch (SocketException e) { Say("receive failed: " + e.SocketErrorCode); Thread.Sleep(PollMs); continue; }
+            var n = Receive(buffer);
+            if (n < 0) continue;
             var datagram = buffer.AsSpan(0, n);
             if (n > 0 && datagram[0] == 2)
             {
-                if (_engine!.ConsumeHandshakeResponse(datagram))
-                {
-                    Interlocked.Exchange(ref _lastHandshakeTicks, DateTime.UtcNow.Ticks);
-                    Say("handshake renewed");
-                }
+                AcceptResponse(datagram, "handshake renewed");
                 continue;
             }
             var packet = _engine!.DecryptDatagram(datagram);
@@ -274,14 +274,7 @@ public sealed class WireGuardTunnel
     /// <summary>Runs netsh; a required command that fails throws.</summary>
     private bool Netsh(string args, bool required)
     {
-        var psi = new ProcessStartInfo("netsh", args) { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        bool ok;
-        try
-        {
-            using var p = Process.Start(psi);
-            ok = p != null && p.WaitForExit(8000) && p.ExitCode == 0;
-        }
-        catch (Exception) { ok = false; }
+        var ok = NetGuard.Run("netsh", args);
         if (!ok && required) throw new InvalidOperationException("netsh " + args + " failed");
         if (!ok) Say("netsh " + args + " failed");
         return ok;
