@@ -37,7 +37,7 @@ internal static class KillSwitch
         // Every allow rule is added before the block policy, so the tunnel and its server are
         // reachable from the moment outbound is blocked.
         Netsh("advfirewall firewall add rule name=\"" + RuleLoopback + "\" dir=out action=allow remoteip=127.0.0.0/8 enable=yes");
-        Netsh("advfirewall firewall add rule name=\"" + RuleDhcp + "\" dir=out action=allow protocol=UDP remoteport=68 enable=yes");
+        Netsh("advfirewall firewall add rule name=\"" + RuleDhcp + "\" dir=out action=allow protocol=UDP remoteport=67 enable=yes");
         Netsh("advfirewall firewall add rule name=\"" + RuleAllowVpn + "\" dir=out action=allow remoteip=" + NetshValue(serverIp) + " remoteport=" + serverPort + " protocol=UDP enable=yes");
         Netsh("advfirewall firewall add rule name=\"" + RuleTunnel + "\" dir=out action=allow localip=" + NetshValue(tunnelLocalIp) + " enable=yes");
 

@@ -128,6 +128,9 @@ public sealed partial class MainWindow : Window
         if (_state == ConnState.Connecting) return;
         if (_state == ConnState.On) { await DisconnectAsync(); return; }
         if (_selected == null) return;
+        // The node is fixed here: a location picked while this connect is pending does not change
+        // which node is made active or rolled back.
+        var nodeId = _selected.Id;
 
         SetState(ConnState.Connecting);
 
@@ -141,8 +144,8 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            Trace("connect API node=" + _selected.Id);
-            var conn = await _api.ConnectAsync(pubB64, _selected.Id);
+            Trace("connect API node=" + nodeId);
+            var conn = await _api.ConnectAsync(pubB64, nodeId);
 
             _lastConn = conn;
             // ServerEndpoint is expected as "host:port". A missing or non-numeric port throws
@@ -152,8 +155,8 @@ public sealed partial class MainWindow : Window
             if (!res.Ok) throw new Exception(res.Error ?? "služba selhala");
 
             // The active fields are set only after the service reports success. The failure path
-            // below uses the local pubB64 instead.
-            _activePublicKey = pubB64; _activeNodeId = _selected.Id; _activeServerIp = ep[0];
+            // below uses the local pubB64 and nodeId instead.
+            _activePublicKey = pubB64; _activeNodeId = nodeId; _activeServerIp = ep[0];
 
             // Seeding from the service lets the timer continue an existing session's count.
             _seconds = res.Seconds;
@@ -167,8 +170,7 @@ public sealed partial class MainWindow : Window
             // Rollback always runs both calls and ignores their errors, so the state always ends
             // at Off.
             try { await _service.DisconnectAsync(); } catch { }
-            if (_selected != null)
-                try { await _api.DisconnectAsync(pubB64, _selected.Id); } catch { }
+            try { await _api.DisconnectAsync(pubB64, nodeId); } catch { }
             SetState(ConnState.Off);
             // This is set after SetState(Off) because SetState overwrites HeroTitle.
             HeroTitle.Text = "Připojení selhalo";
@@ -297,17 +299,12 @@ public sealed partial class MainWindow : Window
         return btn;
     }
 
-    void PickServer(ServerInfo srv)
+    async void PickServer(ServerInfo srv)
     {
-        // Picking a server while connected drops the tunnel first. The service call is not
-        // awaited, so the UI shows Off at once.
+        // Picking a server while connected drops the tunnel first, as the connect button does:
+        // the service and the API are both told, and the active key and node are cleared.
         if (_state == ConnState.On)
-        {
-            _timer.Stop();
-            _service.DisconnectAsync();
-            _activeServerIp = null;
-            SetState(ConnState.Off);
-        }
+            await DisconnectAsync();
         _selected = srv;
         _settings.LastServerId = srv.Id;
         _settings.Save();
