@@ -2,7 +2,7 @@ using LorvoVio.App.Services;
 
 namespace LorvoVio.Tests;
 
-/// <summary>Job A5: the switches that MainWindow saves in settings.json come back on the next launch.</summary>
+/// <summary>The switches that MainWindow saves in settings.json come back on the next launch.</summary>
 public sealed class AppSettingsTests : IDisposable
 {
     // LocalApplicationData is $XDG_DATA_HOME on Linux, so settings.json lands in a folder of the test's own.

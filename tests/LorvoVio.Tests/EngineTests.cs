@@ -4,7 +4,7 @@ using LorvoVio.Core.WireGuard;
 
 namespace LorvoVio.Tests;
 
-/// <summary>Jobs C1-C3: ManagedTunnelEngine against the wireguard-go server.</summary>
+/// <summary>ManagedTunnelEngine against the wireguard-go server.</summary>
 public sealed class EngineTests : IDisposable
 {
     private readonly UdpClient _udp = new();

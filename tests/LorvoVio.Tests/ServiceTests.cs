@@ -6,7 +6,7 @@ using Microsoft.Extensions.Hosting;
 
 namespace LorvoVio.Tests;
 
-/// <summary>Jobs S1 and S2: the app's ServiceClient against PipeWorker, hosted as Program.cs hosts it.</summary>
+/// <summary>The app's ServiceClient against PipeWorker, hosted as Program.cs hosts it.</summary>
 public sealed class ServiceTests
 {
     private readonly ServiceClient _client = new();
@@ -48,7 +48,7 @@ public sealed class ServiceTests
         Assert.Equal("off", off.State);
         Assert.False(AdapterExists());
 
-        // S2: a service that stops takes its tunnel down.
+        // A service that stops takes its tunnel down.
         Assert.True((await Connect(VpnServer.Endpoint.Port)).Ok);
         await host.StopAsync();
         Assert.False(AdapterExists());

@@ -3,7 +3,7 @@ using LorvoVio.Tunnel.Win;
 
 namespace LorvoVio.Tests;
 
-/// <summary>Jobs T1 and T2: WireGuardTunnel on the stand-ins, against the wireguard-go server.</summary>
+/// <summary>WireGuardTunnel on the stand-ins, against the wireguard-go server.</summary>
 public sealed class TunnelTests
 {
     private const string StubState = "/run/lorvovio-stub";
