@@ -77,11 +77,11 @@ internal static class KillSwitch
                 { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using var p = Process.Start(psi);
             if (p == null) return null;
-            var out_ = p.StandardOutput.ReadToEnd();
+            var output = p.StandardOutput.ReadToEnd();
             // ReadToEnd returns only once netsh closes its output, so the 4-second wait rarely
             // limits anything.
             p.WaitForExit(4000);
-            var t = out_.ToLowerInvariant();
+            var t = output.ToLowerInvariant();
             // blockoutbound is checked first so output that mentions both values is read as
             // blocked.
             if (t.Contains("blockoutbound")) return "blockoutbound";
