@@ -38,7 +38,7 @@ internal static class WireGuardProtocol
         var h = Hash(ck, Identifier);
         h = Hash(h, serverPublic);
 
-        var ephemeralPrivate = RandomNumberGenerator.GetBytes(32);
+        var ephemeralPrivate = RandomNumberGenerator.GetBytes(Curve25519.KeySize);
         Curve25519.Clamp(ephemeralPrivate);
         var ephemeralPublic = Curve25519.ScalarMultiplicationBase(ephemeralPrivate);
         var localIndex = BinaryPrimitives.ReadUInt32LittleEndian(RandomNumberGenerator.GetBytes(4));

@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         // A new Curve25519 key pair is made on every connect. The private key is clamped before
         // the public key is derived from it. Only the public key goes to the API; the private key
         // goes only to the service.
-        var priv = new byte[32];
+        var priv = new byte[Curve25519.KeySize];
         RandomNumberGenerator.Fill(priv);
         Curve25519.Clamp(priv);
         var pubB64 = Convert.ToBase64String(Curve25519.ScalarMultiplicationBase(priv));
